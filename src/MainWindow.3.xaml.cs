@@ -47,6 +47,7 @@ namespace BridaNo
                     isFirstSimConnect = false;
 
                     simconnect.OnRecvSimobjectData += Simconnect_OnRecvSimobjectData;
+                    simconnect.OnRecvSimobjectDataBytype += Simconnect_OnRecvSimobjectData;
                     simconnect.AddToDataDefinition(DATA_DEFINITIONS.DEF_AIRCRAFT, "TITLE", null, SIMCONNECT_DATATYPE.STRING256, 0.0f, SimConnect.SIMCONNECT_UNUSED);
                     simconnect.RegisterStruct<SIMCONNECT_RECV_SIMOBJECT_DATA, Aircraft_Data_Struct>(DATA_DEFINITIONS.DEF_AIRCRAFT);
                     simconnect.RequestDataOnSimObject(DATA_REQUESTS.REQ_AIRCRAFT_TITLE, DATA_DEFINITIONS.DEF_AIRCRAFT, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
@@ -74,7 +75,7 @@ namespace BridaNo
                     simconnect.MapClientEventToSimEvent(EVENTS.EXECUTE_RPN, "Fenix.FCU.ExecuteRPN");
                     simconnect.MapClientEventToSimEvent(EVENTS.GEAR_SET, "GEAR_SET");
                     simconnect.MapClientEventToSimEvent(EVENTS.ROTOR_BRAKE, "ROTOR_BRAKE");
-                    new Thread(ec) { IsBackground = true }.Start();
+                    new Thread(ProcessSimQueues) { IsBackground = true }.Start();
                     StartAircraftMonitor();
                 }
                 catch (Exception)

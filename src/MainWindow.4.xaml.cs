@@ -92,7 +92,7 @@ namespace BridaNo
                     if (line.StartsWith("POT:"))
                     {
                         // Open这些是纯飞机专属功能，当前舱单若不支持则拒绝转发
-                        if (aircraftMode != AircraftMode.Standard)
+                        if (aircraftMode != AircraftMode.Fenix)
                             continue;
 
                         string[] parts = line.Split(':');
@@ -150,7 +150,7 @@ namespace BridaNo
                         // 控件指示灯联动（利用 hardwareKey）
                         UpdateGenericFeedback(inputIndicators, hardwareKey, isPressed);
 
-                        if (aircraftMode == AircraftMode.Standard)
+                        if (aircraftMode == AircraftMode.Fenix)
                         {
                             //  Open检查是否为飞机通用起落架按键 (D6/D4 常通常在 standard_pins 中)
                             if (isPressed)

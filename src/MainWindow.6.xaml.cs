@@ -153,7 +153,7 @@ namespace BridaNo
             {
                 try
                 {
-                    simconnect?.RequestDataOnSimObjectType(DATA_REQUESTS.AIRCRAFT_TITLE, DATA_DEFINITIONS.AircraftTitle, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                    simconnect?.RequestDataOnSimObjectType(DATA_REQUESTS.REQ_AIRCRAFT_TITLE, DATA_DEFINITIONS.DEF_AIRCRAFT, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
                 }
                 catch { }
                 // When cancelled, Task.Delay throws and ends the task. That throw is what stops
@@ -164,7 +164,7 @@ namespace BridaNo
                 {
                     try
                     {
-                        simconnect?.RequestDataOnSimObjectType(DATA_REQUESTS.AIRCRAFT_TITLE, DATA_DEFINITIONS.AircraftTitle, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                        simconnect?.RequestDataOnSimObjectType(DATA_REQUESTS.REQ_AIRCRAFT_TITLE, DATA_DEFINITIONS.DEF_AIRCRAFT, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
                     }
                     catch { }
                     // The title is requested again every 3 seconds, so an aircraft change is

@@ -330,7 +330,7 @@ namespace BridaNo
 
         #region 通用操作
 
-        private static bool IsTcaButtonDown(int buttonNumber, ref TcaThrottle c)
+        private static bool IsTcaButtonDown(int buttonNumber, ref ButtonFrameA c)
         {
             // TcaBtnIndex can give an index outside the array. Such a button reads as not pressed
             // instead of throwing.
@@ -338,13 +338,13 @@ namespace BridaNo
             return buttonIndex >= 0 && buttonIndex < c.buttons.Length && c.buttons[buttonIndex];
         }
 
-        private static bool IsTcaButtonDown(int buttonNumber, ref TcaQuadrant c)
+        private static bool IsTcaButtonDown(int buttonNumber, ref ButtonFrameB c)
         {
             int buttonIndex = TcaBtnIndex(buttonNumber);
             return buttonIndex >= 0 && buttonIndex < c.buttons.Length && c.buttons[buttonIndex];
         }
 
-        private static bool IsTcaButtonDown(int buttonNumber, ref TcaPedestal c)
+        private static bool IsTcaButtonDown(int buttonNumber, ref ButtonFrameC c)
         {
             int buttonIndex = TcaBtnIndex(buttonNumber);
             return buttonIndex >= 0 && buttonIndex < c.buttons.Length && c.buttons[buttonIndex];
@@ -453,8 +453,8 @@ namespace BridaNo
                             continue;
                         }
 
-                        // McDU 设备每帧更新自动刹车。
-                        if (dev.Kind == TcaDeviceKind.McDu) UpdateTcaAutobrake(buttons);
+                        // TCA Q-Eng 设备每帧更新自动刹车。
+                        if (dev.Kind == FlightDeviceKind.TcaQEng) UpdateTcaAutobrake(buttons);
 
                         // Only the device in the knob-owner slot drives the engine starter and
                         // start levers. This keeps two connected devices from sending conflicting
@@ -528,7 +528,7 @@ namespace BridaNo
                 var kind = device.Kind;
                 // The WinCtrl slot and the TCA slot render into separate live panels.
                 var devUi = IsWinCtrlSlot(slot) ? winCtrlUi : tcaUi;
-                DispatcherQueue.TryEnqueue(() => RenderDeviceLive(slot, axes, buttons, kind, devUi));
+                DispatcherQueue.TryEnqueue(new TcaFrameUpdate { ui = devUi, axes = axes, buttons = buttons, kind = kind, owner = this }.Apply);
                 // A 33 ms wait gives roughly 30 UI updates per second per device.
                 try { await Task.Delay(33, token); }
                 catch (TaskCanceledException) { break; }

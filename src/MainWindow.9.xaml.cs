@@ -55,20 +55,6 @@ namespace BridaNo
         private struct ButtonFrameC { public bool[] buttons; }
         private struct ButtonFrameD { public bool[] buttons; }
 
-        private sealed partial class q
-        {
-            internal partial struct da : IAsyncStateMachine
-            {
-                /// <summary>
-                /// Forwards the builder's SetStateMachine call to the ty field so the boxed state
-                /// machine stays linked to its builder.
-                /// </summary>
-                void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
-                {
-                    ty.SetStateMachine(stateMachine);
-                }
-            }
-        }
         private enum PRIORITY { HIGHEST = 1 }
         // SimConnect 数据结构定义
         private enum DATA_DEFINITIONS
@@ -181,7 +167,7 @@ namespace BridaNo
             public double[] axes;
             public bool[] buttons;
             public FlightDeviceKind kind;
-            public q owner;
+            public MainWindow owner;
 
             public TcaFrameUpdate()
             {
@@ -193,7 +179,7 @@ namespace BridaNo
                 // sees the new frame.
                 ui.Axes = axes;
                 ui.Buttons = buttons;
-                owner.gr.RenderTcaFrame(kind, ui, buttons);
+                owner.RenderTcaFrame(kind, ui, buttons);
             }
         }
 

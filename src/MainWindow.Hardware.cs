@@ -34,7 +34,7 @@ namespace BridaNo
                 var names = new List<string>();
                 for (int i = 7; i <= 9; i++)
                 {
-                    if (!IsTcaKeyActive(i, buttons)) continue;
+                    if (!TcaButtonActive(i, buttons)) continue;
                     names.Add(i.ToString());
                 }
                 // More than one of buttons 7–9 active at once is read as the knob passing between
@@ -43,8 +43,8 @@ namespace BridaNo
             }
             else
             {
-                bool s = IsTcaKeyActive(7, buttons);
-                bool c = IsTcaKeyActive(8, buttons);
+                bool s = TcaButtonActive(7, buttons);
+                bool c = TcaButtonActive(8, buttons);
                 // On this device both 7 and 8 active counts as mid-shift; neither active is a real
                 // position (OFF), unlike the three-key device where no key means no reading.
                 keys = s && c ? "(换挡中…)" : s ? "(激活: 7 → START)" : c ? "(激活: 8 → CRANK)" : pendingActive ? "(换挡中…)" : "(无按键激活 → OFF)";

@@ -111,7 +111,7 @@ public sealed partial class MainWindow
         StopTcaInputLoop();
         tcaInputCts = new CancellationTokenSource();
         CancellationToken token = tcaInputCts.Token;
-        _ = Task.Run(() => TcaInputLoopAsync(token), token);
+        _ = Task.Run(() => PollTcaAsync(token), token);
     }
 
     /// <summary>Shared axis owner: Win ctrl takes precedence when its mapping is on.</summary>
@@ -125,7 +125,7 @@ public sealed partial class MainWindow
             return winCtrl.Slot;
         }
 
-        TcaQEngDevice? tca = devices.FirstOrDefault(d => d.Kind == FlightDeviceKind.GamePadTcaQEng && tcaMappingEnabled);
+        TcaQEngDevice? tca = devices.FirstOrDefault(d => d.Kind == FlightDeviceKind.TcaQEng && tcaMappingEnabled);
         return tca?.Slot ?? "";
     }
 
@@ -147,7 +147,7 @@ public sealed partial class MainWindow
         string slot = selectedTcaSlot;
         tcaPollCts = new CancellationTokenSource();
         CancellationToken token = tcaPollCts.Token;
-        _ = Task.Run(() => TcaPollLoopAsync(device, slot, token), token);
+        _ = Task.Run(() => PollDevicesLoopToken(slot, device, token), token);
     }
 
     private void StopTcaPolling()
@@ -162,6 +162,13 @@ public sealed partial class MainWindow
     /// index that callers reject.
     /// </summary>
     private static int TcaBtnIndex(int displayNumber) => displayNumber - 1;
+
+    /// <summary>A 1-based key is down when its index lies inside the array and is set.</summary>
+    private static bool TcaButtonActive(int displayNumber, bool[] buttons)
+    {
+        int i = TcaBtnIndex(displayNumber);
+        return i >= 0 && i < buttons.Length && buttons[i];
+    }
 
     /// <summary>Exact-step lookup: raw value rounded to tens must equal a defined start position.</summary>
     private static int IflyEngStartIndexOf(int value)

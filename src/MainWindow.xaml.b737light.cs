@@ -605,7 +605,7 @@ namespace BridaNo
             if (!IsC919Mode) return;
             string side = right ? "右" : "左";
             AddLog($"C919 燃油控制: {side} → {(on ? "ON" : "OFF")}");
-            WriteC919Var(C919FuelVar(right), on ? 1 : 0, logIt: true);
+            WriteC919Var(C919FuelVar(right), on ? 1 : 0, force: true);
         }
 
         private void UpdateC919EngStarter(FlightDeviceKind kind, bool[] buttons)
@@ -660,7 +660,7 @@ namespace BridaNo
             if (knobChanged)
             {
                 AddLog($"C919 启动方式: {(right ? "右发" : "左发")} → {C919EngName(value)}");
-                WriteC919Var(varName, value, logIt: false);
+                WriteC919Var(varName, value, force: false);
                 return;
             }
 
@@ -672,7 +672,7 @@ namespace BridaNo
             if ((DateTime.Now - tcaEngLastReconcileAt).TotalMilliseconds < 500) return;
             tcaEngLastReconcileAt = DateTime.Now;
             AddLog($"C919 启动方式: {(right ? "右发" : "左发")} 漂移修正 → {C919EngName(value)}");
-            WriteC919Var(varName, value, logIt: false);
+            WriteC919Var(varName, value, force: false);
         }
     }
 }

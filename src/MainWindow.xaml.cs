@@ -55,26 +55,8 @@ namespace BridaNo
         /// that polls it on another thread.
         /// </summary>
         private volatile bool deviceMappingResetRequested;
-        private sealed class DeviceLiveUi
-        {
-            public StackPanel? Selection;
-            public StackPanel? Detail;
-            public TextBlock? SimStatus;
-            public VariableSizedWrapGrid? ButtonsPanel;
-            public Expander? MapExpander;
-            public VariableSizedWrapGrid? AxesPanel;
-            public StackPanel? AutobrakePanel;
-            public ToggleSwitch? AutobrakeMapToggle;
-        }
         private DeviceLiveUi? tcaUi;
         private DeviceLiveUi? winCtrlUi;
-        /// <summary>B737 / TCA 共用的「引擎/起动」面板句柄。</summary>
-        private sealed class EngPanelUi
-        {
-            public StackPanel? Panel;
-            public TextBlock? Hint;
-            public TextBlock? Eng1, Eng2, Side, Gear, Keys;
-        }
         private EngPanelUi? tcaEngUi;
         private EngPanelUi? winCtrlEngUi;
         private CancellationTokenSource? tcaInputCts;
@@ -122,11 +104,8 @@ namespace BridaNo
         private byte game_mipB;
         private double game_red;
         private double game_ped;
-        private enum AircraftMode { None, B737_MCP, B787_OVH, B777_OHP, A380_MIP, TCA_A320, C919 }
-
         /// <summary>
-        /// Holds the aircraft profile whose panel logic is active. AircraftMode.None means no
-        /// profile is selected, so no aircraft-specific mapping should run.
+        /// Holds the aircraft profile whose panel logic is active.
         /// </summary>
         private MainWindow.AircraftMode aircraftMode;
         private System.Threading.CancellationTokenSource? aircraftMonitorCts;
