@@ -365,6 +365,21 @@ namespace BridaNo
             exitMenuItem.Command = ExitAppCommand;
         }
 
+        /// <summary>托盘图标由窗口在代码中创建：XAML 加载器只能构建应用类型信息中描述的类型。</summary>
+        private void CreateTrayIcon()
+        {
+            var showMenuItem = new MenuFlyoutItem { Text = "显示主窗口" };
+            var exitMenuItem = new MenuFlyoutItem { Text = "退出" };
+            TrayIcon = new TaskbarIcon
+            {
+                ToolTipText = "BridaNo",
+                Icon = new System.Drawing.Icon(Path.Combine(AppContext.BaseDirectory, "Assets", "renvitix.ico")),
+                ContextFlyout = new MenuFlyout { Items = { showMenuItem, exitMenuItem } },
+            };
+            BindTrayCommands(TrayIcon, showMenuItem, exitMenuItem);
+            TrayIcon.ForceCreate();
+        }
+
         #endregion
 
         #region 硬件

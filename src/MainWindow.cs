@@ -285,6 +285,7 @@ namespace BridaNo
             BuildKeyFeedbackGrid();
             InitDeviceLiveUi();
             InitEngPanelUi();
+            CreateTrayIcon();
             RegisterWindowCloseEvent();
             LoadAllSettings();
             DetectCommunityFolders();
