@@ -83,16 +83,12 @@ public class ThrottleTests
     }
 
     [Theory]
-    [InlineData(44, 4)]
-    [InlineData(56, -1)]
-    [InlineData(-1, -1)]
-    public void AutobrakeValueMapsToTheNearestStep(int value, int index) =>
-        Assert.Equal(index, Reflect.Window<int>("IflyAutobrakeIndexOf", value));
-
-    [Theory]
-    [InlineData(19, 2)]
-    [InlineData(36, -1)]
-    [InlineData(-5, -1)]
-    public void StartSwitchValueMapsToTheNearestStep(int value, int index) =>
-        Assert.Equal(index, Reflect.Window<int>("IflyEngStartIndexOf", value));
+    [InlineData("IflyAutobrakeIndexOf", 44, 4)]
+    [InlineData("IflyAutobrakeIndexOf", 56, -1)]
+    [InlineData("IflyAutobrakeIndexOf", -1, -1)]
+    [InlineData("IflyEngStartIndexOf", 19, 2)]
+    [InlineData("IflyEngStartIndexOf", 36, -1)]
+    [InlineData("IflyEngStartIndexOf", -5, -1)]
+    public void AutobrakeAndStartSwitchValuesMapToTheNearestStep(string lookup, int value, int index) =>
+        Assert.Equal(index, Reflect.Window<int>(lookup, value));
 }
