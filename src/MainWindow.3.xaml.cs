@@ -143,6 +143,7 @@ namespace BridaNo
             isSimConnected = false;
             simconnect = null;
             StopAircraftMonitor();
+            lastAircraftTitle = "";
             StopB737InputLoop();
 
             _lastActivityTime = DateTime.Now;
