@@ -332,8 +332,8 @@ namespace BridaNo
                     if (gear.autobrake_low_decel >= 0.5) mipA |= 16;
                     if (gear.autobrake_med_decel >= 0.5) mipA |= 128;
                     if (gear.autobrake_hi_decel >= 0.5) mipB |= 4;
-                    if (gear.brakes_hot >= 0.5) mipA |= 8;
-                    if (gear.brake_fan_on >= 0.5) mipA |= 4;
+                    if (gear.brakes_hot >= 0.5) mipA |= 4;
+                    if (gear.brake_fan_on >= 0.5) mipA |= 8;
 
                     // 灯光测试：全部点亮
                     if (gear.annlt_switch == 0d)
@@ -592,8 +592,7 @@ namespace BridaNo
                     game_fbw_antiskid = fbw.antiskid_active;
 
                     if (fbw.brakes_hot > 0.5) mipA |= 4;
-                    // In this mode hot brakes use bit 4 and the brake fan uses bit 8, which is the
-                    // reverse of the INI mode mapping.
+                    // In this mode hot brakes use bit 4 and the brake fan uses bit 8.
                     if (fbw.brake_fan_on > 0.5) mipA |= 8;
                     if (fbw.terr_on_nd_fo > 0.5) mipB |= 1;
                     if (fbw.terr_on_nd_capt > 0.5) mipB |= 2;
