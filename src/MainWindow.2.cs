@@ -122,8 +122,6 @@ namespace BridaNo
             DetectCommunityFolders();
             CheckLocalWasmVersions();
             FetchWasmServerInfoAsync();
-
-            StartGameProcessMonitor(processMonitorCts.Token);
         }
 
         private async Task PerformWasmInstallAsync(string communityPath, string gameName)
@@ -544,6 +542,7 @@ namespace BridaNo
                     var psi = new ProcessStartInfo
                     {
                         FileName = "avrdude.exe",
+                        WorkingDirectory = AppContext.BaseDirectory,
                         UseShellExecute = false,
                         CreateNoWindow = true
                     };

@@ -113,6 +113,7 @@ namespace BridaNo
                             AddLog("模拟器已启动");
                             if (isDeviceSleeping)
                             {
+                                _lastActivityTime = DateTime.Now;
                                 // Leaving sleep touches the UI, so it is queued to the dispatcher.
                                 DispatcherQueue.TryEnqueue(() =>
                                 {

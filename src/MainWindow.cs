@@ -293,6 +293,7 @@ namespace BridaNo
             FetchWasmServerInfoAsync();
             TriggerInitialConnect();
             StartAutoSleepMonitor(_autoSleepCts.Token);
+            StartGameProcessMonitor(processMonitorCts.Token);
             StartTcaPresenceMonitor(_autoSleepCts.Token);
             StartTcaInputLoop();
         }
