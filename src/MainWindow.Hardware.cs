@@ -14,6 +14,7 @@ namespace BridaNo
         private void RenderC919EngStarter(EngPanelUi? ui, FlightDeviceKind kind, bool[] buttons)
         {
             if (ui?.Panel == null) return;
+            ui.Show();
 
             // 期望旋钮位（乐观叠加）
             bool pendingActive = tcaEngPendingLevel >= 0
