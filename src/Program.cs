@@ -42,6 +42,8 @@ namespace BridaNo
             catch (IOException)
             {
                 // 无法独占文件 -> 已有实例在运行
+                // The running instance's waiting thread brings its window forward.
+                try { EventWaitHandle.OpenExisting("BridaNo_WakeUp_Event").Set(); } catch { }
             }
         }
     }
