@@ -275,7 +275,7 @@ namespace BridaNo
             var hWnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
             var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(hWnd);
             var appWindow = Microsoft.UI.Windowing.AppWindow.GetFromWindowId(windowId);
-            appWindow.SetIcon("Assets\\renvitix.ico");
+            appWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "renvitix.ico"));
             if (Microsoft.UI.Composition.SystemBackdrops.MicaController.IsSupported()) { this.SystemBackdrop = new Microsoft.UI.Xaml.Media.MicaBackdrop(); }
             NavView.SelectedItem = NavView.MenuItems.OfType<NavigationViewItem>().FirstOrDefault(item => item.Tag?.ToString() == "402VU_GEAR");
 
