@@ -377,9 +377,9 @@ public sealed partial class MainWindow
         }
         else
         {
-            // Q-Eng: key 3/4 held = cutoff, released = idle.
-            CheckPmdgLeverDrift(false, K(3) ? 0 : 1, ref tcaLever1LastReconcileAt);
-            CheckPmdgLeverDrift(true, K(4) ? 0 : 1, ref tcaLever2LastReconcileAt);
+            // Q-Eng: key 3/4 held = idle, released = cutoff.
+            CheckPmdgLeverDrift(false, K(3) ? 1 : 0, ref tcaLever1LastReconcileAt);
+            CheckPmdgLeverDrift(true, K(4) ? 1 : 0, ref tcaLever2LastReconcileAt);
         }
     }
 
@@ -586,13 +586,13 @@ public sealed partial class MainWindow
             // key 3/4 = Eng 1/2 start switch.
             case 3:
                 if (aircraftMode == AircraftMode.PMDG737)
-                    ReconcilePmdgStartLever(false, !isPressed ? 1 : 0);
+                    ReconcilePmdgStartLever(false, isPressed ? 1 : 0);
                 else if (Is737Mode) SendStartLever(false, isPressed);
                 else if (IsC919Mode) SendC919Fuel(false, isPressed);
                 return true;
             case 4:
                 if (aircraftMode == AircraftMode.PMDG737)
-                    ReconcilePmdgStartLever(true, !isPressed ? 1 : 0);
+                    ReconcilePmdgStartLever(true, isPressed ? 1 : 0);
                 else if (Is737Mode) SendStartLever(true, isPressed);
                 else if (IsC919Mode) SendC919Fuel(true, isPressed);
                 return true;
