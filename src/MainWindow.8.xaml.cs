@@ -218,7 +218,7 @@ namespace BridaNo
                 PmdgSwitchId = 122,
                 PmdgVar = "SWITCH_122_73X",
                 PmdgValLow = 0,
-                PmdgValMid = 50,
+                PmdgValMid = 0,
                 PmdgValHigh = 100,
                 PmdgWriteVar = "NGX_SWITCH_122_B",
                 C919Kind = C919LightKind.Direct,

@@ -34,6 +34,8 @@ public class LightOverheadTests
         var taxi = Switch("滑行灯");
         Assert.Equal(2, Observed(taxi, taxi.PinHigh));
         Assert.Equal(0, Observed(taxi));
+        // The game side of a two-way switch has no middle value either.
+        Assert.All(Defs.Where(d => !d.IsThreeWay), d => Assert.Equal(d.PmdgValLow, d.PmdgValMid));
     }
 
     [Fact]
