@@ -167,7 +167,7 @@ namespace BridaNo
             // Correction runs only when the game level is known and differs from the hardware
             // level; the -3 conflict value also differs, so it is corrected as well. A skipped
             // middle position is never pushed.
-            bool needsReconcile = gameLevel >= 0 && gameLevel != observed && !C919LevelSkipped(def, observed);
+            bool needsReconcile = gameLevel != -1 && gameLevel != observed && !C919LevelSkipped(def, observed);
             // At most one correction every 500 ms per switch, so repeated sends do not pile up
             // while the game has not yet echoed the last write.
             bool recentlyReconciled = (DateTime.Now - sw.LastReconcileAt).TotalMilliseconds < 500;
