@@ -142,6 +142,7 @@ namespace BridaNo
             // stops the monitors and starts a reconnect loop.
             if (!isSimConnected) return;
             isSimConnected = false;
+            try { simconnect?.Dispose(); } catch { }
             simconnect = null;
             StopAircraftMonitor();
             lastAircraftTitle = "";

@@ -494,6 +494,7 @@ namespace BridaNo
             // Connection state and the aircraft title are cleared before connecting, so the
             // aircraft check starts fresh and detects the current aircraft again.
             isSimConnected = false;
+            try { simconnect?.Dispose(); } catch { }
             simconnect = null;
             StopAircraftMonitor();
             lastAircraftTitle = "";

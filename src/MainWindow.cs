@@ -574,6 +574,7 @@ namespace BridaNo
             if (isSimConnected)
             {
                 isSimConnected = false;
+                try { simconnect?.Dispose(); } catch { }
                 simconnect = null;
                 AddLog("模拟器连接已断开，准备重连");
             }

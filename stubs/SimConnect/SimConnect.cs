@@ -58,5 +58,6 @@ namespace Microsoft.FlightSimulator.SimConnect
         public void MapClientEventToSimEvent(Enum EventID, string EventName) { }
         public void TransmitClientEvent(uint ObjectID, Enum EventID, uint dwData, Enum GroupID, SIMCONNECT_EVENT_FLAG Flags) { }
         public void ReceiveMessage() { }
+        public void Dispose() { }
     }
 }
