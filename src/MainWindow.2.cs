@@ -602,6 +602,7 @@ namespace BridaNo
                         TxtFwStatus.Text = "刷写已完成，自动重连超时，请插拔数据线并重新连接";
                     }
                 }
+                else await TryConnectHwAsync();
             }
         }
 
