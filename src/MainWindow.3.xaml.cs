@@ -283,6 +283,8 @@ namespace BridaNo
                             isHwReconnecting = false;
                             return;
                         }
+                        // Another panel on this port keeps it open, so it gets its read loop here.
+                        StartDeviceReadLoop(dev);
                         AddLog($"上次端口 {activeComPort} 连接失败，回退到自动扫描...");
                     }
                     arduinoPort = AutoConnect();
