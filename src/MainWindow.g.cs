@@ -1,5 +1,5 @@
 // The XAML compiler's declarations for MainWindow.xaml, written by hand because the compiler is
-// not run (see BridaNo.csproj); MainWindow.7.xaml.cs holds its Connect().
+// not run (see BridaNo.csproj); MainWindow.Connector.cs holds its Connect().
 namespace BridaNo
 {
     partial class MainWindow
