@@ -457,7 +457,7 @@ namespace BridaNo
         {
             var allKeys = new System.Collections.Generic.HashSet<string>();
             foreach (var k in toggleSwitches.Keys) allKeys.Add(k);
-            foreach (var k in korreySwitches.Keys) allKeys.Add(k);
+            foreach (var k in korrySwitches.Keys) allKeys.Add(k);
             foreach (var def in threeWaySwitches.Values) { allKeys.Add(def.Pin1); allKeys.Add(def.Pin2); }
             
             // The two MAIN pins are added by hand because they come from none of the switch

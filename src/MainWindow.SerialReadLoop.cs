@@ -37,18 +37,18 @@ namespace BridaNo
         /// </summary>
         private void DedicatedSerialReadLoop(HwDevice dev)
         {
-            // 让多线程自己拿到它绑定的硬件实例，后台循环里想用 dev.Port 也行，c! 也行，一模一样了
-            System.IO.Ports.SerialPort c = dev.Port;
+            // 让多线程自己拿到它绑定的硬件实例，后台循环里想用 dev.Port 也行，port 也行，一模一样了
+            System.IO.Ports.SerialPort port = dev.Port;
 
             // 独立读取循环
-            while (!dev.StopRequested && dev.IsConnected && c != null && c.IsOpen)
+            while (!dev.StopRequested && dev.IsConnected && port != null && port.IsOpen)
             {
                 try
                 {
                     // 阻塞等待这块板子串口的数据
-                    string line = c.ReadLine().Trim();
+                    string line = port.ReadLine().Trim();
 
-                    // 【步骤 B：判定为灯光板】如果是発光模块，合并状态后直接跳出/跳过所有 INI/RPN 的全局派发
+                    // 如果是発光模块，合并状态后直接跳出/跳过所有 INI/RPN 的全局派发
                     if (dev.Type == HwDeviceType.B737_LightOverhead)
                     {
                         // The light board writes only into its own StateCache. Lines that are not
@@ -197,9 +197,9 @@ namespace BridaNo
                                     rpnQueue.Enqueue($"{(isPressed ? 0 : 1)} (>L:{toggleSwitches[hardwareKey]})");
                                 }
                             }
-                            else if (korreySwitches.ContainsKey(hardwareKey) && isPressed)
+                            else if (korrySwitches.ContainsKey(hardwareKey) && isPressed)
                             {
-                                string var = korreySwitches[hardwareKey];
+                                string var = korrySwitches[hardwareKey];
                                 if (hardwareKey == "MAIN:D10")
                                 {
                                     // D10 flips a boolean L-var. The other mapped keys add 1 twice

@@ -72,7 +72,7 @@ namespace BridaNo
             /// Definition ids start at 199 and request ids at 0; each id must stay unique within
             /// its enum because SimConnect matches replies by id.
             /// </summary>
-            DEF_C919_LIGHT = 208, // [新增]
+            DEF_C919_LIGHT = 208,
         }
         // 事件定义
         private enum EVENTS
@@ -95,7 +95,7 @@ namespace BridaNo
             REQ_PMDG_DATA = 5,
             REQ_B737_LIGHT = 6,
             REQ_B737_LIGHT_PMDG = 7,
-            REQ_C919_LIGHT = 8, // [新增]
+            REQ_C919_LIGHT = 8,
         }
             private enum AircraftMode
         {
@@ -105,7 +105,7 @@ namespace BridaNo
             IniFallback,
             IFly737Max,
             PMDG737,
-            C919, // [新增]
+            C919,
         }
 
         // 提示对话框（可选跳转链接）
@@ -168,10 +168,6 @@ namespace BridaNo
             public bool[] buttons;
             public FlightDeviceKind kind;
             public MainWindow owner;
-
-            public TcaFrameUpdate()
-            {
-            }
 
             internal void Apply()
             {
@@ -241,7 +237,7 @@ namespace BridaNo
         public string Pin2;
         public int Val1;
         public int Val2;
-        public int ValMid; // New field for Middle State
+        public int ValMid; // value of the middle position
 
         public ThreeWayDef(string v, string p1, int v1, string p2, int v2, int vm)
         {

@@ -180,7 +180,7 @@ namespace BridaNo
             { "MAIN:D5", "S_FC_MIP_ANTI_SKID" }
         };
         
-        private Dictionary<string, string> korreySwitches = new Dictionary<string, string>
+        private Dictionary<string, string> korrySwitches = new Dictionary<string, string>
         {
             { "22:B0", "S_OH_PNEUMATIC_ENG1_ANTI_ICE" },
             { "22:A0", "S_OH_PNEUMATIC_ENG2_ANTI_ICE" },
@@ -231,7 +231,7 @@ namespace BridaNo
 
         public MainWindow()
         {
-            // 方案1：单例校验拦截
+            // 单例校验拦截
             _appMutex = new Mutex(true, "BridaNo_App_Mutex", out bool isNew);
             if (!isNew)
             {
@@ -240,8 +240,7 @@ namespace BridaNo
                     // A second launch wakes the running instance by setting its named event, then
                     // exits before any window or hardware setup. If the event cannot be opened, it
                     // still exits quietly.
-                    EventWaitHandle wakeUpEvent = EventWaitHandle.OpenExisting("BridaNo_WakeUp_Event");
-                    wakeUpEvent.Set();
+                    EventWaitHandle.OpenExisting("BridaNo_WakeUp_Event").Set();
                 }
                 catch { }
                 // Environment.Exit ends the process here, so the return only satisfies the
@@ -250,7 +249,7 @@ namespace BridaNo
                 return;
             }
 
-            // 方案2：通信事件等待线程
+            // 通信事件等待线程
             _wakeUpEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "BridaNo_WakeUp_Event");
             // This thread blocks forever on the event. UI work is marshalled through
             // DispatcherQueue because WinUI objects may only be touched on the UI thread.
