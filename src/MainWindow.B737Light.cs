@@ -161,7 +161,7 @@ namespace BridaNo
             int observed  = ReadB737ObservedLevel(def, sc);
             // A three-way switch passing through middle shows neither pin for a moment, so middle
             // needs the longer 250 ms hold before it counts; other readings settle after 120 ms.
-            int debounceMs = def.IsThreeWay && observed == 1 ? 250 : 120;
+            int debounceMs = def.IsThreeWay && observed == 1 ? B737MidSettleMs : B737SettleMs;
 
             if (!B737LevelSettled(sw, observed, debounceMs, out bool positionChanged)) return;
 
@@ -184,7 +184,7 @@ namespace BridaNo
             {
                 int gameLevel = GetB737GameLevel(sw);
                 bool drifted    = gameLevel >= 0 && gameLevel != observed;
-                bool recentFix  = (DateTime.Now - sw.LastReconcileAt).TotalMilliseconds < 500;
+                bool recentFix  = (DateTime.Now - sw.LastReconcileAt).TotalMilliseconds < B737ReconcileRetryMs;
                 if (drifted && !recentFix) ReconcileB737LightTo(sw, observed);
                 return;
             }
@@ -260,7 +260,7 @@ namespace BridaNo
                 }
 
                 // 等待一拍后再读一次游戏侧档位
-                try { await Task.Delay(C919ApuPulseMs, cts.Token); }
+                try { await Task.Delay(200, cts.Token); }
                 catch (TaskCanceledException) { return; }
                 int finalLevel = GetB737GameLevel(sw);
                 string state = finalLevel == targetLevel
@@ -313,7 +313,7 @@ namespace BridaNo
         private async Task<int> WaitB737MoveAsync(B737LightSwitchState sw, int from, CancellationToken token)
         {
             var sw2 = Stopwatch.StartNew();
-            while (sw2.ElapsedMilliseconds < 80)
+            while (sw2.ElapsedMilliseconds < B737StepTimeoutMs)
             {
                 int v = GetB737GameLevel(sw);
                 if (v >= 0 && v != from) return v;
@@ -631,7 +631,7 @@ namespace BridaNo
                 tcaEngPendingSince = DateTime.Now;
                 return;
             }
-            if ((DateTime.Now - tcaEngPendingSince).TotalMilliseconds < 350) return;
+            if ((DateTime.Now - tcaEngPendingSince).TotalMilliseconds < TcaEngSettleMs) return;
 
             bool knobChanged = knob != tcaEngKnobLevel;
             if (knobChanged)

@@ -376,9 +376,9 @@ namespace BridaNo
                 while (!token.IsCancellationRequested)
                 {
                     // There are 21 steps up and 21 down, 0 to 100 in steps of 5, each held for
-                    // TcaModMaxMinAwayMs.
-                    for (int i = 0; i <= 100; i += 5) { SyncOutputBacklight(i, false, true); await Task.Delay(TcaModMaxMinAwayMs, token); }
-                    for (int i = 100; i >= 0; i -= 5) { SyncOutputBacklight(i, false, true); await Task.Delay(TcaModMaxMinAwayMs, token); }
+                    // 40 ms.
+                    for (int i = 0; i <= 100; i += 5) { SyncOutputBacklight(i, false, true); await Task.Delay(40, token); }
+                    for (int i = 100; i >= 0; i -= 5) { SyncOutputBacklight(i, false, true); await Task.Delay(40, token); }
                 }
             });
         }

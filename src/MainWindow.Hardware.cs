@@ -19,7 +19,7 @@ namespace BridaNo
             // 期望旋钮位（乐观叠加）
             bool pendingActive = tcaEngPendingLevel >= 0
                                  && tcaEngPendingLevel != tcaEngKnobLevel
-                                 && (DateTime.Now - tcaEngPendingSince).TotalMilliseconds < 350;
+                                 && (DateTime.Now - tcaEngPendingSince).TotalMilliseconds < TcaEngSettleMs;
 
             string gear;
             // Until the starter is primed or the knob level is known, a dash is shown rather than
@@ -129,7 +129,7 @@ namespace BridaNo
             // A three-way switch in its middle position gets a longer quiet time (250 ms rather
             // than 120 ms), since passing through the middle while moving end to end must not
             // count as a settled choice.
-            int quiet = def.IsThreeWay && observed == 1 ? 250 : 120;
+            int quiet = def.IsThreeWay && observed == 1 ? C919MidSettleMs : C919SettleMs;
             // Until the physical level has stayed unchanged for the quiet time, nothing is sent.
             if (!B737LevelSettled(sw, observed, quiet, out bool settled)) return;
 

@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window
         // The knob level must hold unchanged for 350 ms before it counts, so a rotary passing
         // through intermediate detents does not trigger a reconcile per detent;
         // RenderTcaEngStarter uses the same 350 ms to show "shifting".
-        if ((DateTime.Now - tcaEngPendingSince).TotalMilliseconds < 350)
+        if ((DateTime.Now - tcaEngPendingSince).TotalMilliseconds < TcaEngSettleMs)
             return;
         bool levelChanged = level != tcaEngKnobLevel;
         if (levelChanged)
@@ -181,13 +181,13 @@ public sealed partial class MainWindow : Window
         var now = DateTime.Now;
         // A button counts as a long press once held 600 ms; the Fired flag makes it send only once
         // per hold.
-        if (tcaEng5DownAt != DateTime.MinValue && !tcaEng5LongFired && (now - tcaEng5DownAt).TotalMilliseconds >= 600)
+        if (tcaEng5DownAt != DateTime.MinValue && !tcaEng5LongFired && (now - tcaEng5DownAt).TotalMilliseconds >= TcaEngLongPressMs)
         {
             tcaEng5LongFired = true;
             AddLog(aircraftMode == AircraftMode.PMDG737 ? "启动方式: 5 号键长按 ： 点火选择 IGN L(左)" : "启动方式: 5 号键长按 ： 左发起动机接通");
             SendStarterEngage(false);
         }
-        if (tcaEng6DownAt != DateTime.MinValue && !tcaEng6LongFired && (now - tcaEng6DownAt).TotalMilliseconds >= 600)
+        if (tcaEng6DownAt != DateTime.MinValue && !tcaEng6LongFired && (now - tcaEng6DownAt).TotalMilliseconds >= TcaEngLongPressMs)
         {
             tcaEng6LongFired = true;
             AddLog(aircraftMode == AircraftMode.PMDG737 ? "启动方式: 6 号键长按 ： 点火选择 IGN R(右)" : "启动方式: 6 号键长按 ： 右发起动机接通");
@@ -207,11 +207,11 @@ public sealed partial class MainWindow : Window
             bool g = TcaButtonActive(7, buttons), o = TcaButtonActive(8, buttons), c = TcaButtonActive(9, buttons);
             int n = (g ? 1 : 0) + (o ? 1 : 0) + (c ? 1 : 0);
             if (n != 1) return -1;
-            return g ? 0 : (o ? 1 : 2);
+            return g ? TcaEngKnobGrd : (o ? TcaEngKnobOff : TcaEngKnobCont);
         }
         bool grd = TcaButtonActive(7, buttons), cont = TcaButtonActive(8, buttons);
         if (grd && cont) return -1;
-        return grd ? 0 : (cont ? 2 : 1);
+        return grd ? TcaEngKnobGrd : (cont ? TcaEngKnobCont : TcaEngKnobOff);
     }
 
     private static int EngContKeyNumber(FlightDeviceKind kind) => kind == FlightDeviceKind.WinCtrlThrottle ? 9 : 8;
@@ -242,11 +242,11 @@ public sealed partial class MainWindow : Window
         {
             // The leave time is recorded only when the knob was settled on CONT, so returning to
             // CONT from elsewhere is never read as the FLT gesture.
-            if (tcaEngKnobLevel == 2) tcaEng8LeftAt = DateTime.Now;
+            if (tcaEngKnobLevel == TcaEngKnobCont) tcaEng8LeftAt = DateTime.Now;
             return false;
         }
         if (tcaEng8LeftAt == DateTime.MinValue) return false;
-        if (tcaEngKnobLevel != 2)
+        if (tcaEngKnobLevel != TcaEngKnobCont)
         {
             tcaEng8LeftAt = DateTime.MinValue;
             return false;
@@ -256,7 +256,7 @@ public sealed partial class MainWindow : Window
         double awayMs = (DateTime.Now - tcaEng8LeftAt).TotalMilliseconds;
         tcaEng8LeftAt = DateTime.MinValue;
         if (awayMs < 40) return false;
-        if (awayMs > 250) return false;
+        if (awayMs > TcaEngFltMaxAwayMs) return false;
         AddLog($"启动方式: CONT  {awayMs:F0}ms : FLT");
         return true;
     }
@@ -279,7 +279,7 @@ public sealed partial class MainWindow : Window
     private async Task<int> WaitAutobrakeMoveAsync(int from, CancellationToken token)
     {
         var sw = Stopwatch.StartNew();
-        while (sw.ElapsedMilliseconds < 60)
+        while (sw.ElapsedMilliseconds < TcaStepTimeoutMs)
         {
             int now = GameAutobrakeIndex();
             if (now >= 0 && now != from)
@@ -353,7 +353,7 @@ public sealed partial class MainWindow : Window
         int shown = lastTcaKnobIndex;
         // Leaving the no-key position (index 0) uses a longer 250 ms dwell than the 120 ms between
         // keyed positions.
-        int dwellMs = tcaPendingIndex == 0 ? 250 : 120;
+        int dwellMs = tcaPendingIndex == 0 ? TcaRtoSettleMs : TcaSettleMs;
         bool settling = tcaPendingIndex != lastTcaKnobIndex && tcaPendingIndex != -1
             && (DateTime.Now - tcaPendingSince).TotalMilliseconds < dwellMs;
         bool specialMaxActive = tcaSpoilerModEnabled && tcaModMaxLatched;
@@ -366,7 +366,7 @@ public sealed partial class MainWindow : Window
         }
         bool anyKey = active.Count > 0;
         // -2 means not read yet; -1 means resting on key 25 with no known position.
-        if (!tcaKnobPrimed || shown == -2)
+        if (!tcaKnobPrimed || shown == TcaKnobUnprimed)
         {
             TxtTcaKnobGear.Text = "—";
             TxtTcaKnobKeys.Text = "(等待首次读取)";
@@ -416,7 +416,7 @@ public sealed partial class MainWindow : Window
         }
         ui.Show();
         bool settling = tcaEngPendingLevel >= 0 && tcaEngPendingLevel != tcaEngKnobLevel
-            && (DateTime.Now - tcaEngPendingSince).TotalMilliseconds < 350;
+            && (DateTime.Now - tcaEngPendingSince).TotalMilliseconds < TcaEngSettleMs;
         string gear = (!tcaEngStarterPrimed || tcaEngKnobLevel < 0) ? "—"
             : (tcaEngFltLatched ? "FLT" : EngStartName(tcaEngKnobLevel));
         string keys;

@@ -416,7 +416,7 @@ public sealed partial class MainWindow
     private async Task<int> WaitPmdgLeverMoveAsync(bool right, int from, CancellationToken token)
     {
         Stopwatch sw = Stopwatch.StartNew();
-        while (sw.ElapsedMilliseconds < 250)
+        while (sw.ElapsedMilliseconds < TcaLeverStepTimeoutMs)
         {
             int cur = PmdgLeverIndexOf(right);
             // A negative reading is ignored rather than counted as movement, so an unknown packet
@@ -435,7 +435,7 @@ public sealed partial class MainWindow
         tcaKnobPrimed = false;
         // -2 sits outside both valid levels and the -1 "unknown" value, so the first stable level
         // always counts as changed.
-        lastTcaKnobIndex = -2;
+        lastTcaKnobIndex = TcaKnobUnprimed;
         tcaPendingIndex = -1;
         tcaPendingSince = DateTime.MinValue;
         tcaModMaxLatched = false;
@@ -668,7 +668,7 @@ public sealed partial class MainWindow
 
         // Position 0 needs a longer hold, 250 ms instead of 120 ms, so passing through zero while
         // the knob is turning is less likely to be committed.
-        int debounceMs = level == 0 ? 250 : 120;
+        int debounceMs = level == 0 ? TcaRtoSettleMs : TcaSettleMs;
 
         if (level != tcaPendingIndex)
         {
@@ -722,7 +722,7 @@ public sealed partial class MainWindow
         // Within 500 ms of the last reconcile, a mismatch is ignored to give the simulator time to
         // report the move. Without this window, every poll would re-send while the switch is still
         // travelling.
-        bool suppressed = (DateTime.Now - tcaLastReconcileAt).TotalMilliseconds < 500;
+        bool suppressed = (DateTime.Now - tcaLastReconcileAt).TotalMilliseconds < TcaReconcileRetryMs;
 
         // A knob change always reconciles. A simulator-side mismatch reconciles only outside the
         // suppression window.
@@ -779,7 +779,7 @@ public sealed partial class MainWindow
         if (downMs < TcaModMaxMinAwayMs) return false;
         // If the knob was away for more than 1000 ms, this is treated as an ordinary return to 26,
         // not a gesture.
-        if (downMs > 1000)
+        if (downMs > TcaModMaxWindowMs)
         {
             return false;
         }
@@ -823,7 +823,7 @@ public sealed partial class MainWindow
     private async Task<int> WaitEngStartMoveAsync(bool right, int from, CancellationToken token)
     {
         Stopwatch sw = Stopwatch.StartNew();
-        while (sw.ElapsedMilliseconds < 60)
+        while (sw.ElapsedMilliseconds < TcaStepTimeoutMs)
         {
             int cur = GameEngStartIndex(right);
             if (cur >= 0 && cur != from) return cur;

@@ -491,7 +491,7 @@ namespace BridaNo
 
                         arduinoPort.Close();
                         arduinoPort.Dispose();
-                        await Task.Delay(C919ApuPulseMs);
+                        await Task.Delay(200);
 
                         try
                         {
@@ -519,10 +519,10 @@ namespace BridaNo
                     {
                         arduinoPort.DtrEnable = false;
                         arduinoPort.RtsEnable = false;
-                        await Task.Delay(C919ApuPulseMs);
+                        await Task.Delay(200);
                         arduinoPort.Close();
                         arduinoPort.Dispose();
-                        await Task.Delay(TcaEngLongPressMs);
+                        await Task.Delay(600);
                     }
                 }
 

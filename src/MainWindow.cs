@@ -149,7 +149,7 @@ namespace BridaNo
 
         private bool isFirstSimConnect = true;
         private bool isFirstHwConnect = true;
-        private int lastTcaKnobIndex = -2;
+        private int lastTcaKnobIndex = TcaKnobUnprimed;
         private int tcaPendingIndex = -1;
         private DateTime tcaPendingSince = DateTime.MinValue;
         private DateTime tcaKey26RawSince = DateTime.MinValue;
