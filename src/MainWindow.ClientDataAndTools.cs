@@ -34,7 +34,7 @@ namespace BridaNo
     {
         private void Simconnect_OnRecvClientData(SimConnect sender, SIMCONNECT_RECV_CLIENT_DATA data)
         {
-            if (data.dwRequestID == 0)
+            if (data.dwRequestID == (uint)DATA_REQUESTS.REQ_FCU_DATA)
             {
                 // Request 0 carries the Fenix lamp block, so it is ignored in every other aircraft
                 // mode.

@@ -32,11 +32,11 @@ namespace BridaNo
                     SIMCONNECT_PERIOD.VISUAL_FRAME, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0u, 0u, 0u);
             }
 
-            // The cases compare raw numbers against dwRequestID, so these values must stay in step
-            // with the DATA_REQUESTS enum.
+            // The cases compare dwRequestID against the DATA_REQUESTS values that the requests
+            // were made with.
             switch (data.dwRequestID)
             {
-                case 1:
+                case (uint)DATA_REQUESTS.REQ_AIRCRAFT_TITLE:
                 {
                     var aircraft = (Aircraft_Data_Struct)data.dwData[0];
                     // The mode checks below compare in lowercase, so "Fenix" and "FENIX" select
@@ -291,7 +291,7 @@ namespace BridaNo
                     return;
                 }
 
-                case 2:
+                case (uint)DATA_REQUESTS.REQ_FALLBACK_GEAR:
                 {
                     // A frame that was already queued under the old mode can still arrive after a
                     // mode switch. This guard stops it from being cast to the wrong struct.
@@ -366,7 +366,7 @@ namespace BridaNo
                     return;
                 }
 
-                case 4:
+                case (uint)DATA_REQUESTS.REQ_IFLY_DATA:
                 {
                     if (aircraftMode != AircraftMode.IFly737Max)
                         return;
@@ -380,7 +380,7 @@ namespace BridaNo
                     return;
                 }
 
-                case 5:
+                case (uint)DATA_REQUESTS.REQ_PMDG_DATA:
                 {
                     if (aircraftMode != AircraftMode.PMDG737)
                         return;
@@ -405,7 +405,7 @@ namespace BridaNo
                     return;
                 }
 
-                case 6:
+                case (uint)DATA_REQUESTS.REQ_B737_LIGHT:
                 {
                     if (aircraftMode != AircraftMode.IFly737Max)
                         return;
@@ -428,7 +428,7 @@ namespace BridaNo
                     return;
                 }
 
-                case 7:
+                case (uint)DATA_REQUESTS.REQ_B737_LIGHT_PMDG:
                 {
                     if (aircraftMode != AircraftMode.PMDG737)
                         return;
@@ -449,7 +449,7 @@ namespace BridaNo
                     return;
                 }
 
-                case 8:
+                case (uint)DATA_REQUESTS.REQ_C919_LIGHT:
                 {
                     if (aircraftMode != AircraftMode.C919)
                         return;
@@ -477,7 +477,7 @@ namespace BridaNo
                     return;
                 }
 
-                case 3:
+                case (uint)DATA_REQUESTS.REQ_FBW_DATA:
                 {
                     // Request 3 is shared by the A320 and A380 modes, and the mode decides which
                     // struct dwData[0] is cast to.
