@@ -519,7 +519,7 @@ namespace BridaNo
         }
 
         /// <summary>单台设备实时轴/按键轮询；设备断开时移除并刷新界面。</summary>
-        private async Task PollDevicesLoopToken(string slot, TcaQEngDevice device, CancellationToken token)
+        private async Task PollDeviceLiveAsync(string slot, TcaQEngDevice device, CancellationToken token)
         {
             while (!token.IsCancellationRequested)
             {

@@ -147,7 +147,7 @@ public sealed partial class MainWindow
         string slot = selectedTcaSlot;
         tcaPollCts = new CancellationTokenSource();
         CancellationToken token = tcaPollCts.Token;
-        _ = Task.Run(() => PollDevicesLoopToken(slot, device, token), token);
+        _ = Task.Run(() => PollDeviceLiveAsync(slot, device, token), token);
     }
 
     private void StopTcaPolling()
